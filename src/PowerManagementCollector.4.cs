@@ -69,6 +69,7 @@ public partial class PowerManagementCollector : BaseCollectorPlugin
     public PowerManagementCollector(IAgent agent)
         : base(LogId)
     {
+        _agent = agent;
     }
 
     /// <summary>
