@@ -70,11 +70,11 @@ namespace Torritix.TechHub.Plugins.SystemNotification
         {
             private TimeSpan _delay;
 
+            private bool _disposed;
+
             public Type EventType => eventType;
 
             public bool IsRunning { get; private set; }
-
-            private bool _disposed;
 
             public Task RunAsync()
             {
