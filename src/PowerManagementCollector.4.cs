@@ -147,8 +147,8 @@ public partial class PowerManagementCollector : BaseCollectorPlugin
             return [];
         }
 
-        // Any is not checked here; a non-All id is matched against the instance ids below.
-        if (itemId.IsAll)
+        // All and Any give every plan; a specific id is matched against the instance ids below.
+        if (!itemId.IsSpecific)
         {
             return
                 plans.Select(

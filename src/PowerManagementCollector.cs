@@ -77,16 +77,10 @@ public partial class PowerManagementCollector
     }
 
     /// <summary>
-    /// Clears the cache before disposing the listener, so an event that arrives in between can
-    /// still be queued after the clear.
+    /// Disposes the listener first so no new events are cached after the Clear below.
     /// </summary>
     private void OnStop_AdapterPlug()
     {
-        lock (_cachedAdapterPlugEvents)
-        {
-            _cachedAdapterPlugEvents.Clear();
-        }
-
         try
         {
             _powerSourceEventListener?.Dispose();
@@ -94,6 +88,11 @@ public partial class PowerManagementCollector
         catch (Exception e)
         {
             _log.Error("failed to unsubscribe Power-Setting notification from PowerManagementCollector: " + e.Message);
+        }
+
+        lock (_cachedAdapterPlugEvents)
+        {
+            _cachedAdapterPlugEvents.Clear();
         }
     }
 

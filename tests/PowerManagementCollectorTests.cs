@@ -36,6 +36,7 @@ public class PowerManagementCollectorTests
         var plans = host.Collect<PowerPlan>();
 
         Assert.Equal([(Balanced, "Balanced", true), (PowerSaver, "Power saver", false)], plans.Select(p => (p.ItemId.ToString(), p.Value.Name, p.Value.IsActive)));
+        Assert.Equal(plans.Select(p => p.ItemId), host.Collect<PowerPlan>(ItemId.Any).Select(p => p.ItemId));
     }
 
     [Fact]
