@@ -159,7 +159,7 @@ public partial class PowerManagementCollector : BaseCollectorPlugin
         }
 
         // Looking for a specific instance
-        var result = plans.Where(p => string.Equals(p.InstanceId.ToString(), itemId.ToString(), StringComparison.OrdinalIgnoreCase))
+        var result = plans.Where(p => string.Equals(p.InstanceId, itemId.ToString(), StringComparison.OrdinalIgnoreCase))
             .Select(
                 p => new CollectionDatatypeItem<PowerPlan>(
                     p.Plan,
