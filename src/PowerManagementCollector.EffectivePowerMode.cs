@@ -24,7 +24,7 @@ public partial class PowerManagementCollector
     private const int MaxCachedEpmEvents = 10;
 
     /// <summary>
-    /// Declared but not read anywhere in these files.
+    /// The GUID of the energy saver settings subgroup.
     /// </summary>
     private readonly Guid EnergySaverSubgroupGuid = new("de830923-a562-41af-a086-e3a2c6bad2da");
 

@@ -16,7 +16,7 @@ namespace Torritix.TechHub.Plugins;
 public partial class PowerManagementCollector
 {
     /// <summary>
-    /// The item id of power mode.
+    /// The item id of suspend/resume event.
     /// </summary>
     private readonly ItemId _suspendResumeItemId = new("SuspendResumeEvent");
 
